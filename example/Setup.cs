@@ -1,0 +1,46 @@
+// Stand-in for the Windows setup that runs the custom action in src/: it hands the
+// /name=value arguments to the action as parameters, writes the registry values that the
+// action reads back, and calls Install and Commit.
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using Microsoft.Win32;
+
+namespace NeoSpecialSetup
+{
+	/// <summary>
+	/// Runs the custom action as the product's setup does.
+	/// </summary>
+	public class Setup
+	{
+		private const string RegistryKeyPath = @"Software\Midevio\NEO Middleware";
+
+		public static int Main(string[] args)
+		{
+			Installer installer = new Installer();
+			// InstallContext(string, string[]) would lower-case every value.
+			installer.Context = new InstallContext();
+			foreach (string arg in args)
+			{
+				int equalsIndex = arg.IndexOf('=');
+				installer.Context.Parameters[arg.Substring(1, equalsIndex - 1)] = arg.Substring(equalsIndex + 1);
+			}
+
+			// The setup's registry table: the values Rollback and Uninstall read.
+			RegistryKey regKey = Registry.LocalMachine.CreateSubKey(RegistryKeyPath);
+			regKey.SetValue("TargetDir", installer.Context.Parameters["setupDir"]);
+			regKey.SetValue("PlanRequestQueuePath", installer.Context.Parameters["mqNameRequest"]);
+			regKey.SetValue("ProcessQueuePath", installer.Context.Parameters["mqNameProcess"]);
+			regKey.SetValue("ResponseQueuePath", installer.Context.Parameters["mqNameResponse"]);
+			regKey.SetValue("InfoQueuePath", installer.Context.Parameters["mqNameInfo"]);
+			regKey.SetValue("AbortQueuePath", installer.Context.Parameters["mqNameAbort"]);
+			regKey.SetValue("LogQueuePath", installer.Context.Parameters["mqNameLog"]);
+			regKey.Close();
+
+			Hashtable state = new Hashtable();
+			installer.Install(state);
+			installer.Commit(state);
+			return 0;
+		}
+	}
+}
