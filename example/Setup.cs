@@ -1,6 +1,7 @@
 // Stand-in for the Windows setup that runs the custom action in src/: it hands the
 // /name=value arguments to the action as parameters, writes the registry values that the
-// action reads back, and calls Install and Commit.
+// action reads back, and calls Install and Commit; after /u it calls Uninstall and removes
+// those values.
 using System;
 using System.Collections;
 using System.Configuration.Install;
@@ -20,6 +21,12 @@ namespace NeoSpecialSetup
 			Installer installer = new Installer();
 			// InstallContext(string, string[]) would lower-case every value.
 			installer.Context = new InstallContext();
+			if (args.Length > 0 && args[0] == "/u")
+			{
+				installer.Uninstall(new Hashtable());
+				Registry.LocalMachine.DeleteSubKeyTree(RegistryKeyPath, false);
+				return 0;
+			}
 			foreach (string arg in args)
 			{
 				int equalsIndex = arg.IndexOf('=');

@@ -105,5 +105,24 @@ namespace NeoSpecialSetup.Tests
 
 			Assert.Equal(firstRights, Array.ConvertAll(this.queueNames, queueName => File.ReadAllText(this.QueueFile(queueName))));
 		}
+
+		[Fact]
+		public void UninstallDeletesQueuesAndRemovesServices()
+		{
+			Assert.Equal(0, this.Install());
+
+			Assert.Equal(0, Setup.Main(new string[] { "/u" }));
+
+			Assert.All(this.queueNames, queueName => Assert.False(File.Exists(this.QueueFile(queueName))));
+			Assert.False(File.Exists(this.ServicesMarker));
+
+			// The registry key is gone now: a second uninstall deletes nothing and starts no
+			// batch file.
+			File.WriteAllText(this.QueueFile(this.queueNames[0]), "");
+			File.WriteAllText(this.ServicesMarker, "");
+			Assert.Equal(0, Setup.Main(new string[] { "/u" }));
+			Assert.True(File.Exists(this.QueueFile(this.queueNames[0])));
+			Assert.True(File.Exists(this.ServicesMarker));
+		}
 	}
 }
