@@ -1,7 +1,7 @@
 // Stand-in for the Windows setup that runs the custom action in src/: it hands the
 // /name=value arguments to the action as parameters, writes the registry values that the
-// action reads back, and calls Install and Commit; after /u it calls Uninstall and removes
-// those values.
+// action reads back, and calls Install and Commit, or Rollback when Install fails; after /u
+// it calls Uninstall. Rollback and Uninstall remove those values.
 using System;
 using System.Collections;
 using System.Configuration.Install;
@@ -45,7 +45,17 @@ namespace NeoSpecialSetup
 			regKey.Close();
 
 			Hashtable state = new Hashtable();
-			installer.Install(state);
+			try
+			{
+				installer.Install(state);
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(ex.Message);
+				installer.Rollback(state);
+				Registry.LocalMachine.DeleteSubKeyTree(RegistryKeyPath, false);
+				return 1;
+			}
 			installer.Commit(state);
 			return 0;
 		}

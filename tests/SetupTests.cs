@@ -124,5 +124,15 @@ namespace NeoSpecialSetup.Tests
 			Assert.True(File.Exists(this.QueueFile(this.queueNames[0])));
 			Assert.True(File.Exists(this.ServicesMarker));
 		}
+
+		[Fact]
+		public void FailedInstallRollsBackTheQueues()
+		{
+			Directory.Delete(Path.Combine(this.targetDirectory, "Config"), true);
+
+			Assert.Equal(1, this.Install());
+
+			Assert.All(this.queueNames, queueName => Assert.False(File.Exists(this.QueueFile(queueName))));
+		}
 	}
 }
