@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Messaging;
 using Microsoft.Win32;
 using Xunit;
 
@@ -34,7 +33,7 @@ namespace NeoSpecialSetup.Tests
 		public void Dispose()
 		{
 			foreach (string queueName in this.queueNames)
-				MessageQueue.Delete(@".\private$\" + queueName);
+				File.Delete(this.QueueFile(queueName));
 			Registry.LocalMachine.DeleteSubKeyTree(@"Software\Midevio\NEO Middleware", false);
 			Directory.Delete(this.targetDirectory, true);
 		}
