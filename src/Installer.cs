@@ -237,21 +237,19 @@ namespace NeoSpecialSetup
 			// Each tag must exist, because indexing an empty list gives null and the next line
 			// throws.
 			XmlNode node = xmlDocConfig.GetElementsByTagName("schemaUri")[0];
-			// InnerXml parses the value as markup, so the install path must not contain '&' or
-			// '<'.
-			node.InnerXml = schemaUriPath;
+			node.InnerText = schemaUriPath;
 
 			string logFileDirectoryPath = Path.Combine(setupTargetDirectory, @"Repository\Log Files\");
 			node = xmlDocConfig.GetElementsByTagName("logFilePath")[0];
-			node.InnerXml = logFileDirectoryPath;
+			node.InnerText = logFileDirectoryPath;
 
 			string inputFilesDirectoryPath = Path.Combine(setupTargetDirectory, @"Repository\Input Files\");
 			node = xmlDocConfig.GetElementsByTagName("xmlDataSourcePath")[0];
-			node.InnerXml = inputFilesDirectoryPath;
+			node.InnerText = inputFilesDirectoryPath;
 
 			string outputFilesDirectoryPath = Path.Combine(setupTargetDirectory, @"Repository\Output Files\");
 			node = xmlDocConfig.GetElementsByTagName("xmlDataDestinationPath")[0];
-			node.InnerXml = outputFilesDirectoryPath;
+			node.InnerText = outputFilesDirectoryPath;
 
 			// Only the five named queue entries are rewritten; the log queue reaches the logging
 			// files through logQueueFriendlyPath instead.
@@ -338,6 +336,7 @@ namespace NeoSpecialSetup
 				
 				// TargetDir must be present, because Path.Combine throws on null.
 				targetDirectory = (string) regKeyPath.GetValue("TargetDir");
+				regKeyPath.Close();
 							
 				// uninstall services
 				string installServicesDirectoryPath = Path.Combine((targetDirectory), @"Bin");
@@ -379,6 +378,7 @@ namespace NeoSpecialSetup
 				this.DeleteQueue(mqName);
 				
 				targetDirectory = (string) regKeyPath.GetValue("TargetDir");
+				regKeyPath.Close();
 				
 				// uninstall services
 				string installServicesDirectoryPath = Path.Combine((targetDirectory), @"Bin");
