@@ -190,7 +190,7 @@ namespace NeoSpecialSetup
 					// The first child of the first distributionStrategies element must carry a
 					// queuePath attribute, or the assignment throws.
 					XmlNode xndistributionStrategyNode = distributionStrategiesNodeList[0].FirstChild;
-					((XmlNode) xndistributionStrategyNode.Attributes["queuePath"]).Value = logQueueFriendlyPath;
+					xndistributionStrategyNode.Attributes["queuePath"].Value = logQueueFriendlyPath;
 				}
 				xmlDocConfig.Save(configFilePath);
 			}
@@ -205,12 +205,12 @@ namespace NeoSpecialSetup
 				foreach (XmlNode sinkNode in sinkNodes)
 				{
 					// Every sink element must have a name attribute.
-					if (((XmlNode)sinkNode.Attributes["name"]).Value.Equals(sinkName))
+					if (sinkNode.Attributes["name"].Value.Equals(sinkName))
 					{
 						// Only the file name of the old path is kept. For example, a fileName
 						// ending in abort.log becomes setupDir\Repository\Log Files\abort.log.
-						string logFileFriendlyPath = ((XmlNode) sinkNode.Attributes["fileName"]).Value;
-						((XmlNode) sinkNode.Attributes["fileName"]).Value = Path.Combine(this.setupTargetDirectory, @"Repository\Log Files\" + Path.GetFileName(logFileFriendlyPath));
+						string logFileFriendlyPath = sinkNode.Attributes["fileName"].Value;
+						sinkNode.Attributes["fileName"].Value = Path.Combine(this.setupTargetDirectory, @"Repository\Log Files\" + Path.GetFileName(logFileFriendlyPath));
 						// Only the first sink with each name is rewritten.
 						break;
 					}
@@ -219,9 +219,9 @@ namespace NeoSpecialSetup
 			XmlNodeList distributorServiceNodes = xmlDocConfig.GetElementsByTagName("distributorService");
 			foreach (XmlNode distributorServiceNode in distributorServiceNodes)
 			{
-				if (((XmlNode) distributorServiceNode.Attributes["serviceName"]).Value.Equals("Enterprise Library Logging Distributor Service"))
+				if (distributorServiceNode.Attributes["serviceName"].Value.Equals("Enterprise Library Logging Distributor Service"))
 				{
-					((XmlNode) distributorServiceNode.Attributes["msmqPath"]).Value = logQueueFriendlyPath;
+					distributorServiceNode.Attributes["msmqPath"].Value = logQueueFriendlyPath;
 					break;
 				}
 			}
@@ -256,7 +256,7 @@ namespace NeoSpecialSetup
 			XmlNodeList mqConnectionNodes = xmlDocConfig.GetElementsByTagName("messageQueue");
 			foreach (XmlNode mqConnectionNode in mqConnectionNodes)
 			{
-				string nodeName = ((XmlNode)mqConnectionNode.Attributes["name"]).Value;
+				string nodeName = mqConnectionNode.Attributes["name"].Value;
 				if (nodeName.Equals("RequestQueuePath"))
 					UpdateMessageQueueNode(mqConnectionNode, "RequestQueuePath", this.mqNameRequest);
 				else if (nodeName.Equals("ProcessQueuePath"))
@@ -270,22 +270,22 @@ namespace NeoSpecialSetup
 			}
 			string tempPlanFilesPath = Path.Combine(setupTargetDirectory, @"bin\CPlexTemp");
 			XmlNode cplexNode = xmlDocConfig.GetElementsByTagName("cplex")[0];
-			((XmlNode)cplexNode.Attributes["tempFilePath"]).Value = tempPlanFilesPath;
+			cplexNode.Attributes["tempFilePath"].Value = tempPlanFilesPath;
 
 			xmlDocConfig.Save(configFilePath);
 		}
 
 		private void UpdateMessageQueueNode(XmlNode ndMessageQueue, string name, string newMqName)
 		{
-			string attributeName = ((XmlNode) ndMessageQueue.Attributes["name"]).Value;
+			string attributeName = ndMessageQueue.Attributes["name"].Value;
 			// All three attributes change together. For example, the queue name "req" gives path
 			// "FormatName:DIRECT=OS:.\Private$\req", queueName "req" and friendlyPath
 			// ".\private$\req".
 			if (attributeName.Equals(name))
 			{
-				((XmlNode)ndMessageQueue.Attributes["path"]).Value = @"FormatName:DIRECT=OS:.\Private$\" + newMqName;
-				((XmlNode)ndMessageQueue.Attributes["queueName"]).Value = newMqName;
-				((XmlNode)ndMessageQueue.Attributes["friendlyPath"]).Value  = @".\private$\" + newMqName;
+				ndMessageQueue.Attributes["path"].Value = @"FormatName:DIRECT=OS:.\Private$\" + newMqName;
+				ndMessageQueue.Attributes["queueName"].Value = newMqName;
+				ndMessageQueue.Attributes["friendlyPath"].Value  = @".\private$\" + newMqName;
 			}
 		}
 
@@ -339,7 +339,7 @@ namespace NeoSpecialSetup
 				regKeyPath.Close();
 							
 				// uninstall services
-				string installServicesDirectoryPath = Path.Combine((targetDirectory), @"Bin");
+				string installServicesDirectoryPath = Path.Combine(targetDirectory, @"Bin");
 				// "/u" asks the same batch file to remove the services that "/i" registered.
 				string args = "/u \"" + installServicesDirectoryPath + "\"";
 				Process proc = Process.Start(Path.Combine(installServicesDirectoryPath, "NeoSetupInstallServices.bat"), args);
@@ -381,7 +381,7 @@ namespace NeoSpecialSetup
 				regKeyPath.Close();
 				
 				// uninstall services
-				string installServicesDirectoryPath = Path.Combine((targetDirectory), @"Bin");
+				string installServicesDirectoryPath = Path.Combine(targetDirectory, @"Bin");
 				string args = "/u \"" + installServicesDirectoryPath + "\"";
 				Process proc = Process.Start(Path.Combine(installServicesDirectoryPath, "NeoSetupInstallServices.bat"), args);
 				proc.WaitForExit();
