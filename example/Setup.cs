@@ -14,7 +14,7 @@ namespace NeoSpecialSetup
 	/// </summary>
 	public class Setup
 	{
-		private const string RegistryKeyPath = @"Software\Midevio\NEO Middleware";
+		public const string RegistryKeyPath = @"Software\Midevio\NEO Middleware";
 
 		public static int Main(string[] args)
 		{

@@ -34,7 +34,7 @@ namespace NeoSpecialSetup.Tests
 		{
 			foreach (string queueName in this.queueNames)
 				File.Delete(this.QueueFile(queueName));
-			Registry.LocalMachine.DeleteSubKeyTree(@"Software\Midevio\NEO Middleware", false);
+			Registry.LocalMachine.DeleteSubKeyTree(Setup.RegistryKeyPath, false);
 			Directory.Delete(this.targetDirectory, true);
 		}
 
