@@ -1,7 +1,7 @@
 // Stand-in for the Windows setup that runs the custom action in src/: it hands the
 // /name=value arguments to the action as parameters, writes the registry values that the
 // action reads back, and calls Install and Commit, or Rollback when Install fails; after /u
-// it calls Uninstall. Rollback and Uninstall remove those values.
+// it calls Uninstall. After Rollback or Uninstall it deletes those values.
 using System;
 using System.Collections;
 using System.Configuration.Install;
